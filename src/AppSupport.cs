@@ -33,6 +33,12 @@ namespace S10_Factory_Update_Tool
         }
     }
 
+    public enum LangSource
+    {
+        File,
+        Resource
+    }
+
     public static class Lang
     {
         private static Dictionary<string, string> _data = new Dictionary<string, string>();
