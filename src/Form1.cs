@@ -249,7 +249,7 @@ namespace S10_Factory_Update_Tool
             SafeSetText(boxFwVersion, "0x" + version.ToString("X8"));
             CheckReturn(new FsFileUpdata().UpdataFileGetSystemLanguage(port, ref language));
             FsFileManage.DevLanguage = (FsFileManage.CoreSysLanguageInfo)language;
-            SafeSetText(boxDevLanguage, FsFileManage.DevLanguage.ToString());
+            SafeSetText(boxDevLanguage, FsFileManage.DevLanguage.ToString().Replace("SYSTEM_LANGUAGE_", ""));
             CheckReturn(new ModelHandler().GetCurrentModelNameHandler(port, ref modelName));
             SafeSetText(boxModelName, modelName);
         }

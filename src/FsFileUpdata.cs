@@ -56,7 +56,7 @@ namespace S10_Factory_Update_Tool
                 // 提取文件名（不包括扩展名）
                 return Path.GetFileNameWithoutExtension(cleanedFileName);
             }
-            else if (FileStatus == 0)
+            else if (FileStatus == 1)
             {
                 return "文件不存在";
             }
