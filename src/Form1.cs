@@ -19,7 +19,7 @@ namespace S10_Factory_Update_Tool
         /// The log keeps at most this many characters, so appending stays fast while every data
         /// packet is logged.
         /// </summary>
-        private const int LogMaxLength = 200000;
+        private const int LogMaxLength = 100000;
 
         private readonly FsFileManage fsFileManage = new FsFileManage();
         private readonly ComboBox comboLanguage;
@@ -35,7 +35,7 @@ namespace S10_Factory_Update_Tool
         {
             Lang.Load("en-US");
 
-            ClientSize = new Size(1000, 720);
+            ClientSize = new Size(1100, 720);
             StartPosition = FormStartPosition.CenterScreen;
 
             comboLanguage = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(100, 12), Width = 120 };
@@ -87,9 +87,9 @@ namespace S10_Factory_Update_Tool
                 ReadOnly = true,
                 ScrollBars = ScrollBars.Vertical,
                 Location = new Point(652, 120),
-                Size = new Size(336, 556)
+                Size = new Size(436, 556)
             };
-            progressDownload = new ProgressBar { Location = new Point(652, 684), Size = new Size(336, 24) };
+            progressDownload = new ProgressBar { Location = new Point(652, 684), Size = new Size(436, 24) };
             Controls.Add(boxLog);
             Controls.Add(progressDownload);
 
@@ -200,12 +200,12 @@ namespace S10_Factory_Update_Tool
             }
         }
 
-        private static async Task RunJob(Func<Task> job, string successText)
+        private static async Task RunJob(Func<Task> job)
         {
             try
             {
                 await job();
-                Msg.Info(successText);
+                Msg.Info(Lang.Get("msg_update_successful"));
             }
             catch (Exception ex)
             {
@@ -254,30 +254,41 @@ namespace S10_Factory_Update_Tool
             SafeSetText(boxModelName, modelName);
         }
 
-        private async void ButtonFirmware_Click(object sender, EventArgs e)
+        /// <summary>
+        /// The device-mode rule, the file choice and the confirmation before an update; null when
+        /// any of them stops it.
+        /// </summary>
+        private string SelectUpdateFile(string confirmKey)
         {
             string file;
             if (!DeviceModeReady() || (file = SelectOpenFile()) == null
-                || !ConfirmDialog.ShowConfirm(Lang.Get("msg_confirm_firmware_update") + "\n" + file, Lang.Get("btn_update")))
+                || !ConfirmDialog.ShowConfirm(Lang.Get(confirmKey) + "\n" + file, Lang.Get("btn_update")))
             {
-                return;
+                return null;
             }
-            var update = new FirmwareUpdate();
-            update.SetUpdataParameter(PortName, file);
-            await RunJob(() => Task.Run(() => update.UpdateFirmwareTopLevel()), Lang.Get("msg_update_successful"));
+            return file;
+        }
+
+        private async void ButtonFirmware_Click(object sender, EventArgs e)
+        {
+            string file = SelectUpdateFile("msg_confirm_firmware_update");
+            if (file != null)
+            {
+                var update = new FirmwareUpdate();
+                update.SetUpdataParameter(PortName, file);
+                await RunJob(() => Task.Run(() => update.UpdateFirmwareTopLevel()));
+            }
         }
 
         private async void ButtonFileSystem_Click(object sender, EventArgs e)
         {
-            string file;
-            if (!DeviceModeReady() || (file = SelectOpenFile()) == null
-                || !ConfirmDialog.ShowConfirm(Lang.Get("msg_confirm_fs_update") + "\n" + file, Lang.Get("btn_update")))
+            string file = SelectUpdateFile("msg_confirm_fs_update");
+            if (file != null)
             {
-                return;
+                var update = new FsUpdate();
+                update.SetUpdataParameter(PortName, file);
+                await RunJob(() => Task.Run(() => update.UpdateFileSystemTopLevel()));
             }
-            var update = new FsUpdate();
-            update.SetUpdataParameter(PortName, file);
-            await RunJob(() => Task.Run(() => update.UpdateFileSystemTopLevel()), Lang.Get("msg_update_successful"));
         }
 
         private async void DownloadFile(FsFileManage.FsFileID id)
@@ -302,7 +313,7 @@ namespace S10_Factory_Update_Tool
             }
             if (chosen)
             {
-                await RunJob(() => Task.Run(() => fsFileManage.FsFileDownloadHandler(id, port, path)), Lang.Get("msg_update_successful"));
+                await RunJob(() => Task.Run(() => fsFileManage.FsFileDownloadHandler(id, port, path)));
             }
         }
 
