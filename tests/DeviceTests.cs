@@ -152,7 +152,6 @@ namespace S10_Factory_Update_Tool.Tests
         private int UpdateFirmware(string file)
         {
             var update = new FirmwareUpdate();
-            update.SetUpdataParameter(line.Port, file);
             var method = typeof(FirmwareUpdate).GetMethod("UpdateFirmware", BindingFlags.NonPublic | BindingFlags.Instance);
             return (int)method.Invoke(update, new object[] { line.Port, file, "" });
         }
