@@ -162,7 +162,7 @@ namespace S10_Factory_Update_Tool
                         // Both output channels of the multiplexer take input channel 0, so the
                         // stereo-to-mono step gets two copies of the first channel.
                         multiplex.ConnectInputToOutput(0, 0);
-                        multiplex.ConnectInputToOutput(1, 0);
+                        multiplex.ConnectInputToOutput(0, 1);
                         source = new StereoToMonoSampleProvider(multiplex);
                     }
 

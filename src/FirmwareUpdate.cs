@@ -324,7 +324,7 @@ namespace S10_Factory_Update_Tool
 
                 size = (int)(new FileInfo(FileName).Length);
                 buff = new byte[size];
-                FileStreamObject = new FileStream(FileName, FileMode.Open);
+                FileStreamObject = new FileStream(FileName, FileMode.Open, FileAccess.Read);
                 BinaryReaderObject = new BinaryReader(FileStreamObject);
                 read_cnt = BinaryReaderObject.Read(buff, 0, size);
                 BinaryReaderObject.Close();

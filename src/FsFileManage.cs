@@ -260,24 +260,24 @@ namespace S10_Factory_Update_Tool
                 throw new Exception(Lang.Get("msg_file_conversion_failed"));
             }
 
-            // 判断文件是否存在
-            if (File.Exists(fileName))
-            {
-                long fileSize = new FileInfo(fileName).Length;
-
-                // 判断文件大小范围
-                if (fileSize < FsFileTab[tabIndex].sizeMin || fileSize > FsFileTab[tabIndex].sizeMax)
-                {
-                    throw new Exception(Lang.Get("msg_file_conversion_size_invalid"));
-                }
-            }
-            else
-            {
-                throw new Exception(Lang.Get("msg_file_not_found"));
-            }
-
             try
             {
+                // 判断文件是否存在
+                if (File.Exists(fileName))
+                {
+                    long fileSize = new FileInfo(fileName).Length;
+
+                    // 判断文件大小范围
+                    if (fileSize < FsFileTab[tabIndex].sizeMin || fileSize > FsFileTab[tabIndex].sizeMax)
+                    {
+                        throw new Exception(Lang.Get("msg_file_conversion_size_invalid"));
+                    }
+                }
+                else
+                {
+                    throw new Exception(Lang.Get("msg_file_not_found"));
+                }
+
                 FsFileUpdata update = new FsFileUpdata();
                 update.SetUpdataParameter(com, fileName, (byte)FsId);
                 update.UpdateFileSystemTopLevel();
@@ -285,14 +285,16 @@ namespace S10_Factory_Update_Tool
             }
             catch (Exception ex)
             {
-                // Only the message survives this rethrow. The converted file is not deleted when
-                // sending fails.
+                // Only the message survives this rethrow.
                 throw new Exception(ex.Message);
             }
-            // 删除转换生成的临时文件
-            if (fileName != inputFilePath)
+            finally
             {
-                File.Delete(fileName);
+                // 删除转换生成的临时文件
+                if (fileName != inputFilePath)
+                {
+                    File.Delete(fileName);
+                }
             }
 
             await RefreshFileInfoDisplay(com, tabIndex);

@@ -106,6 +106,7 @@ namespace S10_Factory_Update_Tool
                     // 操作失败:
                     ResultWord = "Update failed，error number：" + UpdataStatus;
                     DownloadStage = DOWNLOAD_FAILED;
+                    Logger.DownloadResultShow(UpdataStatus, DeviceErrCode, "");
                     throw new Exception(Lang.Get("msg_download_failed"));
                    
                 }
@@ -113,7 +114,8 @@ namespace S10_Factory_Update_Tool
                 Logger.DownloadResultShow(UpdataStatus, DeviceErrCode, "");
 
             }
-            catch (Exception ex)
+            // A nonzero status has already set DOWNLOAD_FAILED and passes its own message on.
+            catch (Exception ex) when (DownloadStage != DOWNLOAD_FAILED)
             {
                 // 捕获所有异常
                 // 操作失败:
@@ -126,8 +128,8 @@ namespace S10_Factory_Update_Tool
 
         }
         /// <summary>
-        /// Unlike sending, failures here are only logged and never rethrown, so callers always go
-        /// on to read FileName and FileSize.
+        /// Logs any failure, then throws a localized exception, so callers never read FileName and
+        /// FileSize that were not filled.
         /// </summary>
         public void GetFileInfoSystemTopLevel()
         {
@@ -160,6 +162,10 @@ namespace S10_Factory_Update_Tool
                 ResultWord = ex.ToString();
                 DownloadStage = DOWNLOAD_FAILED;
                 Logger.DownloadResultShow(0, 0, ex.ToString());
+            }
+            if (DownloadStage == DOWNLOAD_FAILED)
+            {
+                throw new Exception(Lang.Get("msg_file_get_info_error"));
             }
         }
 
@@ -410,7 +416,7 @@ namespace S10_Factory_Update_Tool
 
                 // The file is read fully into memory. Files of 2 GB or more do not fit in the int
                 // length.
-                BinaryReader binReader = new BinaryReader(File.Open(FileName, FileMode.Open));
+                BinaryReader binReader = new BinaryReader(File.Open(FileName, FileMode.Open, FileAccess.Read));
                 fileLen = binReader.Read(fileBuff, 0, fileLen);
                 binReader.Close();
 

@@ -213,9 +213,9 @@ namespace S10_Factory_Update_Tool
                 BAK_AND_COMMENT_INFO[i+ DataCntInOnePacket] = (byte)(BAK_AND_COMMENT_INFO[i] ^ BAK_AND_COMMENT_INFO[i + DataCntInOnePacket]);
             }
             int comment_info_data_offset = BitConverter.ToInt32(BAK_AND_COMMENT_INFO, DATA_OFFSET_OFFSET);
-            // Offset must leave room for the 512-byte section; e.g. for a 4096-byte file it must
-            // be below 3584, or -512 is returned.
-            if (comment_info_data_offset >= source_size - 512)
+            // Offset must leave room for the 512-byte section read from offset + 512; e.g. for a
+            // 4096-byte file it must be from 0 to 3072, or -512 is returned.
+            if (comment_info_data_offset < 0 || comment_info_data_offset > source_size - 1024)
             {
                 return -512;
             }
@@ -371,7 +371,7 @@ namespace S10_Factory_Update_Tool
                 // gets processed.
                 source_size = (int)(new FileInfo(FileName).Length);
                 source_buff = new byte[source_size];
-                FileStreamObject = new FileStream(FileName, FileMode.Open);
+                FileStreamObject = new FileStream(FileName, FileMode.Open, FileAccess.Read);
                 BinaryReaderObject = new BinaryReader(FileStreamObject);
                 read_cnt = BinaryReaderObject.Read(source_buff, 0, source_size);
                 BinaryReaderObject.Close();

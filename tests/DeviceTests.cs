@@ -205,6 +205,8 @@ namespace S10_Factory_Update_Tool.Tests
             await manage.RefreshFileInfoDisplay(line.Port, (uint)Array.IndexOf(FsFileManage.FsFileTab, battOn));
             Assert.Equal("文件不存在", battOn.boxName.Text);
             Assert.Equal("", battOn.boxSize.Text);
+            var noPort = await Assert.ThrowsAsync<Exception>(() => manage.RefreshFileInfoDisplay(Path.Combine(work, "none"), 0));
+            Assert.Equal(Lang.Get("msg_file_get_info_error"), noPort.Message);
 
             string png = Path.Combine(work, "orange.png");
             using (var bitmap = new System.Drawing.Bitmap(240, 320))
@@ -274,8 +276,17 @@ namespace S10_Factory_Update_Tool.Tests
         public void FirmwareIsSentBehindTheAuthorization()
         {
             byte[] firmware = DeviceLine.Random(10000, 6);
-
-            Assert.Equal(0, UpdateFirmware(WriteFile("firmware.bin", firmware)));
+            string file = WriteFile("firmware.bin", firmware);
+            // Immutable, so even root may open it for reading only.
+            Process.Start("chattr", "+i " + file).WaitForExit();
+            try
+            {
+                Assert.Equal(0, UpdateFirmware(file));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + file).WaitForExit();
+            }
 
             Assert.Equal(firmware, line.Stored("firmware.bin"));
         }
